@@ -64,7 +64,9 @@ namespace Tests
             File.WriteAllText(Template, File.ReadAllText(Template).Replace("Draw: ", "Changed Draw: "));
 
             File.SetLastWriteTime(Template, File.GetLastWriteTime(ProxyDll).AddMinutes(-1));
-            Assert.DoesNotContain("Changed Draw", Run().output);
+            string output = Run().output;
+            Assert.Contains("\nDraw: " + Filled, output);
+            Assert.DoesNotContain("Changed Draw", output);
 
             File.SetLastWriteTime(Template, File.GetLastWriteTime(ProxyDll).AddMinutes(1));
             Assert.Contains("Changed Draw: " + Filled, Run().output);
