@@ -53,8 +53,6 @@ namespace Subassembly
                     if (lastWriteTime1 < lastWriteTime2)
                         needRegenerateProxyDll = true;
                 }
-                else
-                    return;
             }
 
             // Regenerate the proxy dll
@@ -90,8 +88,8 @@ namespace Subassembly
             try
             {
                 Assembly asm = Assembly.LoadFrom(dllFile);
-                // Passing true makes GetType throw when the type is absent, but the catch below
-                // swallows it, leaving the fields null with no error reported.
+                // Passing true makes GetType throw when the type is absent; the catch below passes
+                // it on as the cause, so the type fails to load instead of leaving the fields null.
                 Type t = asm.GetType("Autodesk.SubassemblyComposer.CivilRuntime.Variable_Schicht", true);
 
                 _DrawMethod = t.GetMethod("Draw");
@@ -103,8 +101,9 @@ namespace Subassembly
                 // _subassemblyProxy null.
                 _subassemblyProxy = Activator.CreateInstance(t);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                throw new ApplicationException("Failed to load the proxy class from " + dllFile, ex);
             }
         }
 

@@ -70,6 +70,10 @@ namespace Tests
 
             File.SetLastWriteTime(Template, File.GetLastWriteTime(ProxyDll).AddMinutes(1));
             Assert.Contains("Changed Draw: " + Filled, Run().output);
+
+            // Without a template the existing dll is still loaded and answers
+            File.Delete(Template);
+            Assert.Contains("Changed Draw: " + Filled, Run().output);
         }
 
         [Fact]
@@ -85,6 +89,14 @@ namespace Tests
             Assert.Contains("Failed to compile assembly from source!", run.error);
             Assert.Contains("error CS", run.error);
             Assert.False(File.Exists(ProxyDll));
+
+            // A template that compiles but holds no proxy class fails the type with the cause
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ProxyDllTemplate.tpl"), Template, true);
+            File.WriteAllText(Template, File.ReadAllText(Template).Replace("CivilRuntime", "Other"));
+            run = Run();
+            Assert.NotEqual(0, run.exitCode);
+            Assert.Contains("Failed to load the proxy class", run.error);
+            Assert.Contains("TypeLoadException", run.error);
         }
     }
 }
