@@ -91,8 +91,8 @@ namespace Tests
             Assert.False(File.Exists(ProxyDll));
 
             // A template that compiles but holds no proxy class fails the type with the cause
-            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ProxyDllTemplate.tpl"), Template, true);
-            File.WriteAllText(Template, File.ReadAllText(Template).Replace("CivilRuntime", "Other"));
+            string original = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ProxyDllTemplate.tpl"));
+            File.WriteAllText(Template, original.Replace("CivilRuntime", "Other"));
             run = Run();
             Assert.NotEqual(0, run.exitCode);
             Assert.Contains("Failed to load the proxy class", run.error);
