@@ -45,12 +45,12 @@ namespace Subassembly
             {
                 if (File.Exists(templateFileName))
                 {
-                    DateTime lastWriteTime1 = File.GetLastWriteTime(outputDllFileName);
-                    DateTime lastWriteTime2 = File.GetLastWriteTime(templateFileName);
+                    DateTime dllWriteTime = File.GetLastWriteTime(outputDllFileName);
+                    DateTime templateWriteTime = File.GetLastWriteTime(templateFileName);
                     // Regeneration depends only on write times: editing the template bumps its
                     // timestamp and forces a rebuild, while a dll at least as new as the template
                     // is reused as is.
-                    if (lastWriteTime1 < lastWriteTime2)
+                    if (dllWriteTime < templateWriteTime)
                         needRegenerateProxyDll = true;
                 }
             }
