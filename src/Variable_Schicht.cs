@@ -66,10 +66,7 @@ namespace Subassembly
                 codes = codes.Replace("%XamlFileName_Proxy%", "53317d85c2c74622835f2e115b371038");
                 codes = codes.Replace("%Version_Proxy%", "12.0.842.0");
 
-                string fileName1 = "System.Windows.Forms.dll";
-                string fileName2 = "Microsoft.CSharp.dll";
-                string fileName3 = "System.dll";
-                string[] refAssemblies = new string[]{fileName1, fileName2, fileName3};
+                string[] refAssemblies = new string[] { "System.Windows.Forms.dll", "Microsoft.CSharp.dll", "System.dll" };
 
                 // The old dll is removed before compiling, so a failed compile leaves no dll
                 // behind and the next type load rebuilds instead of loading stale code.
