@@ -112,9 +112,9 @@ namespace Subassembly
             cp.GenerateExecutable = false;
             
             // Invoke compilation
-            using(CSharpCodeProvider printProvider = new CSharpCodeProvider())
+            using(CSharpCodeProvider codeProvider = new CSharpCodeProvider())
             {
-                CompilerResults cr = printProvider.CompileAssemblyFromSource(cp, sourceCodes);
+                CompilerResults cr = codeProvider.CompileAssemblyFromSource(cp, sourceCodes);
                 if(cr.Errors.HasErrors)
                 {
                     StringBuilder errors = new StringBuilder();
